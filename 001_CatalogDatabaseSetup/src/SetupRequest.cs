@@ -1,0 +1,6 @@
+namespace Catalog.DatabaseSetup;
+
+public class SetupRequest
+{
+    public string? PostgresPassword { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace DashboardService.CidAuth;
+
+public sealed record CidLoginResult(
+    bool   Success,
+    string? UserName,
+    string? Datacenter,
+    string? Error,
+    string? ErrorCode);

@@ -1,0 +1,9 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DashboardService.CidAuth;
+
+public interface ICidServerLocator
+{
+    Task<string> GetCidServerBaseUrlAsync(CancellationToken ct);
+}

@@ -1,0 +1,8 @@
+namespace DashboardService;
+
+internal sealed record PendingRequest(
+    string SenderConnId,
+    string TargetServiceId,
+    string ResponseType,
+    DateTime ExpiresAt,
+    bool AutoFocusOnResponse);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using DashboardService;
 
 namespace Catalog.Desktop.Discovery;
 
@@ -42,11 +43,11 @@ public static class ModuleManifestResolver
         Resolved? fallback = null;
         foreach (var file in Directory.GetFiles(servicesPath, "*.json"))
         {
-            ModuleManifest? m;
+            ServiceManifest? m;
             try
             {
                 var json = ReadShared(file);
-                m = JsonSerializer.Deserialize<ModuleManifest>(json, s_jsonOpts);
+                m = JsonSerializer.Deserialize<ServiceManifest>(json, s_jsonOpts);
             }
             catch
             {
@@ -107,5 +108,5 @@ public static class ModuleManifestResolver
     /// <summary>
     /// Risultato della risoluzione del manifest.
     /// </summary>
-    public sealed record Resolved(ModuleManifest Manifest, string ModuleKey, string ManifestPath);
+    public sealed record Resolved(ServiceManifest Manifest, string ModuleKey, string ManifestPath);
 }

@@ -11,6 +11,9 @@ public class ApiSettings
     private const string ProdDomain = "dashboard-api.example";
     private const string DefaultDatacenter = "nl";
 
+    /// <summary>When set, replaces https://{domain} in the URLs below (a central API on this machine).</summary>
+    public const string ApiUrlEnvVar = "CATALOG_DASHBOARD_API_URL";
+
     public bool DevMode { get; }
 
     public ApiSettings(bool devMode)
@@ -33,12 +36,15 @@ public class ApiSettings
         return "nl.dashboard-api.example";
     }
 
+    private string GetBaseUrl() =>
+        Environment.GetEnvironmentVariable(ApiUrlEnvVar)?.TrimEnd('/') is { Length: > 0 } url ? url : $"https://{GetDomain()}";
+
     /// <summary>
     /// Gets the full login URL for the desktop login flow.
     /// </summary>
     public string GetLoginUrl()
     {
-        return $"https://{GetDomain()}/auth/desktop/login";
+        return $"{GetBaseUrl()}/auth/desktop/login";
     }
 
     /// <summary>
@@ -46,7 +52,7 @@ public class ApiSettings
     /// </summary>
     public string GetCidLoginUrl()
     {
-        return $"https://{GetDomain()}/auth/desktop/cid-login";
+        return $"{GetBaseUrl()}/auth/desktop/cid-login";
     }
 
     /// <summary>
@@ -54,6 +60,6 @@ public class ApiSettings
     /// </summary>
     public string GetCidLinkUrl()
     {
-        return $"https://{GetDomain()}/auth/desktop/cid-link";
+        return $"{GetBaseUrl()}/auth/desktop/cid-link";
     }
 }

@@ -1,5 +1,5 @@
 using System.Net.WebSockets;
-using CatalogApi;
+using Catalog.Api;
 using Catalog.DatabaseSetup;
 using DashboardService;
 using DashboardService.Data;
@@ -66,7 +66,7 @@ var logStore = new LogStore(logDirectory);
 var dbName = devMode ? "catalog_dashboard_dev" : "catalog_dashboard";
 var connectionString = DatabaseInitializer.BuildConnectionString(dbName, dbPort);
 var dbInitializer = new DatabaseInitializer();
-var setupStatus = await dbInitializer.EnsureDatabaseReadyAsync(dbName, connectionString, dbPort,
+var setupStatus = await dbInitializer.EnsureDatabaseReadyAsync(dbName, connectionString, dbPort, TimeSpan.FromSeconds(30),
     log: m => Console.WriteLine($"[Dashboard] {m}"));
 
 Console.WriteLine(setupStatus.State == SetupState.Ready

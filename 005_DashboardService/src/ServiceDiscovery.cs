@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Catalog.Desktop.Discovery;
 
 namespace DashboardService;
 
@@ -79,6 +80,7 @@ public class ServiceManifest
     [JsonPropertyName("integrates")] public List<string>? Integrates { get; set; }
     [JsonPropertyName("brandException")] public bool BrandException { get; set; }
     [JsonPropertyName("requiresLogin")] public bool RequiresLogin { get; set; }
+    [JsonPropertyName("endpoints")] public ModuleEndpoints? Endpoints { get; set; }
 }
 
 public class ServiceStatusNotification

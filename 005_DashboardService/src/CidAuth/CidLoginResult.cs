@@ -4,5 +4,5 @@ public sealed record CidLoginResult(
     bool   Success,
     string? UserName,
     string? Datacenter,
-    string? Error,
-    string? ErrorCode);
+    string? Error = null,
+    string? ErrorCode = null);

@@ -34,17 +34,17 @@ public sealed class CidServerLocator : ICidServerLocator
 
     public async Task<string> GetCidServerBaseUrlAsync(CancellationToken ct)
     {
-        // ResolveManifest runs on the thread pool; the token only stops it from being scheduled
+        // Resolve runs on the thread pool; the token only stops it from being scheduled
         // and does not interrupt it once it has started.
         var resolved = await Task.Run(
-            () => ModuleManifestResolver.ResolveManifest(_servicesPath, CidServiceId),
-            ct);
-        // BaseUrl is read only after StartAsync has finished, so it refers to the running
+            () => ModuleManifestResolver.Resolve(_servicesPath, CidServiceId),
+            ct) ?? throw new InvalidOperationException("Catalog ID module is not installed");
+        // The base URL is read only after StartAsync has finished, so it refers to the running
         // instance.
-        await _moduleHost.StartAsync(resolved.BinaryPath, resolved.ManifestPath, ct);
+        await _moduleHost.StartAsync(CidServiceId, ct);
 
         // A non-success status throws HttpRequestException through EnsureSuccessStatusCode.
-        var response = await _http.GetAsync(_moduleHost.BaseUrl + "/config", ct);
+        var response = await _http.GetAsync($"http://127.0.0.1:{resolved.Manifest.Port}/config", ct);
         response.EnsureSuccessStatusCode();
         var config = await response.Content.ReadFromJsonAsync<RuntimeConfig>(ct)
             ?? throw new InvalidOperationException("Catalog ID module returned an empty config document");

@@ -55,7 +55,8 @@ public sealed class HubCidConsentBroker : ICidConsentBroker, IAsyncDisposable
             log,
             // A lost consenter connection mid-request must surface as a broker failure
             // carrying its reason code, not as the client's generic exception.
-            peerUnavailableFactory: (code, message, _) => new HubConsentException(code, message)));
+            exceptionFactory: (code, message, _) => new HubConsentException(code, message),
+            handleInboundRequests: false));
     }
 
     public async Task<CidConsentResult> RequestConsentAsync(string oidcRequestId, CancellationToken ct)
@@ -77,7 +78,7 @@ public sealed class HubCidConsentBroker : ICidConsentBroker, IAsyncDisposable
                         ["requiresUserInteraction"] = true
                     },
                     ct,
-                    responseTimeout: ConsentTimeout);
+                    timeout: ConsentTimeout);
                 // Any reply that does not throw counts as approval; code or state may still be
                 // null, and LoginWithCidAsync checks both.
                 return new CidConsentResult(

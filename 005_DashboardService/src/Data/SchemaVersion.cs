@@ -1,3 +1,5 @@
+#nullable disable
+
 namespace DashboardService.Data;
 
 public class SchemaVersion

@@ -10,7 +10,8 @@ using Microsoft.AspNetCore.Mvc;
 
 var port = args.FirstOrDefault(a => a.StartsWith("--port="))?["--port=".Length..] ?? "61600";
 var users = args.Where(a => a.StartsWith("--user="))
-    .Select((a, i) => a["--user=".Length..].Split(':', 2) is var parts ? new User(i + 1, parts[0], parts[1]) : null!)
+    .Select((a, i) => (PersonId: i + 1, Parts: a["--user=".Length..].Split(':', 2)))
+    .Select(u => new User(u.PersonId, u.Parts[0], u.Parts.ElementAtOrDefault(1) ?? ""))
     .ToList();
 var cidLinks = new ConcurrentDictionary<string, long>();   // Catalog ID subject → person id
 var chunks = new ConcurrentDictionary<string, byte[]>();   // SHA-512 → chunk bytes

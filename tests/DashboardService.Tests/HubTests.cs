@@ -130,19 +130,19 @@ public class HubTests(HubFixture fixture) : IClassFixture<HubFixture>
     public async Task ModuleHubClients_HandshakeAndExchangeSignedRequests()
     {
         var directory = new InMemoryCrossModulePublicKeyDirectory();
-        await using var alpha = NewClient("alpha", new InMemoryCrossModulePublicKeyDirectory());
+        await using var desktop = NewClient("desktop", new InMemoryCrossModulePublicKeyDirectory());
         await using var beta = NewClient("beta", directory);
         beta.RegisterHandler(new EchoHandler(directory));
-        for (var i = 0; i < 50 && !(alpha.IsConnected && beta.IsConnected); i++)
+        for (var i = 0; i < 50 && !(desktop.IsConnected && beta.IsConnected); i++)
             await Task.Delay(100);
         await Task.Delay(200);
 
-        var answer = await alpha.SendRequestAsync("beta", "echo",
-            (id, at) => CrossModuleCanonical.BuildOidcConsent("beta", id, "alpha", at, "hello"),
+        var answer = await desktop.SendRequestAsync("beta", "echo",
+            (id, at) => CrossModuleCanonical.BuildOidcConsent("beta", id, "desktop", at, "hello"),
             new Dictionary<string, object?> { ["oidcRequestId"] = "hello" });
         Assert.Equal("hello", answer.GetProperty("echo").GetString());
 
-        var missing = await Assert.ThrowsAsync<IpcException>(() => alpha.SendRequestAsync("nobody", "echo",
+        var missing = await Assert.ThrowsAsync<IpcException>(() => desktop.SendRequestAsync("nobody", "echo",
             (id, at) => [], null));
         Assert.Equal("target-not-registered", missing.Code);
     }

@@ -109,5 +109,7 @@ public class DatabaseSetupTests
     {
         await using var admin = new NpgsqlConnection(DatabaseInitializer.BuildConnectionString("postgres"));
         await admin.ExecuteAsync($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
+        // The force ends this process's pooled connections to it too.
+        NpgsqlConnection.ClearAllPools();
     }
 }

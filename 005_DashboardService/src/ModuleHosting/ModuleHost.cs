@@ -70,7 +70,17 @@ public sealed class ModuleHost : IModuleHost
             if (_options.DbPort is { } dbPort)
                 psi.ArgumentList.Add($"--db-port={dbPort}");
 
-            var process = Process.Start(psi)!;
+            Process process;
+            try
+            {
+                process = Process.Start(psi)!;
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                Console.WriteLine($"[ModuleHost] {code}: cannot start {executable} — {ex.Message}");
+                await SetStateAsync(code, ModuleState.Failed, null);
+                return new StartServiceResult(false, "failed");
+            }
             process.OutputDataReceived += (_, e) => { if (e.Data is not null) Console.WriteLine($"[{code}] {e.Data}"); };
             process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Console.WriteLine($"[{code}] {e.Data}"); };
             process.BeginOutputReadLine();

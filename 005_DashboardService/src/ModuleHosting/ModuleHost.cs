@@ -81,8 +81,9 @@ public sealed class ModuleHost : IModuleHost
                 await SetStateAsync(code, ModuleState.Failed, null);
                 return new StartServiceResult(false, "failed");
             }
-            process.OutputDataReceived += (_, e) => { if (e.Data is not null) Console.WriteLine($"[{code}] {e.Data}"); };
-            process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Console.WriteLine($"[{code}] {e.Data}"); };
+            DataReceivedEventHandler forward = (_, e) => { if (e.Data is not null) Console.WriteLine($"[{code}] {e.Data}"); };
+            process.OutputDataReceived += forward;
+            process.ErrorDataReceived += forward;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             await SetStateAsync(code, ModuleState.Starting, process);

@@ -226,9 +226,21 @@ app.Use(async (ctx, next) =>
     }
 });
 
-// CORS
+// CORS: only pages served from this machine (the dashboard's own, its modules'). A page of any
+// other site gets 403 for every request, the /ws hub's upgrade included, so it can neither call
+// the API nor join the hub.
+static bool IsLocalOrigin(string origin) => Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
+app.Use(async (ctx, next) =>
+{
+    if (ctx.Request.Headers.Origin.ToString() is { Length: > 0 } origin && !IsLocalOrigin(origin))
+    {
+        ctx.Response.StatusCode = 403;
+        return;
+    }
+    await next(ctx);
+});
 app.UseCors(policy => policy
-    .AllowAnyOrigin()
+    .SetIsOriginAllowed(IsLocalOrigin)
     .AllowAnyMethod()
     .AllowAnyHeader());
 

@@ -27,7 +27,10 @@ public class ServiceDiscovery
 
                 try
                 {
-                    services.Add(ReadManifestFile(file));
+                    // An empty, half-written or malformed manifest is skipped with the warning below.
+                    var json = ReadManifestFile(file);
+                    using (JsonDocument.Parse(json)) { }
+                    services.Add(json);
                 }
                 catch (Exception ex)
                 {

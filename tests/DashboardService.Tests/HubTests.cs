@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Catalog.Dashboard;
@@ -16,6 +17,7 @@ public sealed class HubFixture : IAsyncLifetime
     {
         Repo.WriteManifest(ServicesPath, "notes", Repo.FreePort(), executable: null);
         Repo.WriteManifest(ServicesPath, "desktop", Repo.FreePort(), executable: null);
+        File.WriteAllText(Path.Combine(ServicesPath, "half-written.json"), "{\"code\":\"half");
         Dashboard = await RunningProcess.StartDashboardAsync(ServicesPath);
     }
 
@@ -36,6 +38,12 @@ public class HubTests(HubFixture fixture) : IClassFixture<HubFixture>
 
         var status = await Dashboard.GetJsonAsync("/api/status");
         Assert.Equal("""{"available":true,"visible":false,"minimized":true}""", status.ToJsonString());
+
+        // A page of another site may neither drive the shell nor join the hub; the dashboard's own page may.
+        var foreign = new HttpRequestMessage(HttpMethod.Get, "/api/hide") { Headers = { { "Origin", "https://example.com" } } };
+        Assert.Equal(HttpStatusCode.Forbidden, (await Dashboard.Http.SendAsync(foreign)).StatusCode);
+        await Assert.ThrowsAsync<WebSocketException>(() => WsClient.ConnectAsync(Dashboard.Port, origin: "https://example.com"));
+        await using var page = await WsClient.ConnectAsync(Dashboard.Port, origin: $"http://localhost:{Dashboard.Port}");
 
         await Dashboard.Http.GetAsync("/api/show");
         Assert.Equal("show", (string?)(await gui.ReceiveAsync())!["type"]);

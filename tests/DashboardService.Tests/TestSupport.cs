@@ -135,9 +135,11 @@ internal sealed class WsClient : IAsyncDisposable
 {
     private readonly ClientWebSocket _socket = new();
 
-    public static async Task<WsClient> ConnectAsync(int port, object? register = null)
+    public static async Task<WsClient> ConnectAsync(int port, object? register = null, string? origin = null)
     {
         var client = new WsClient();
+        if (origin is not null)
+            client._socket.Options.SetRequestHeader("Origin", origin);
         await client._socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws"), CancellationToken.None);
         if (register is not null)
             await client.SendAsync(register);

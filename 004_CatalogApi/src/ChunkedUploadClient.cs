@@ -58,6 +58,8 @@ public class ChunkedUploadClient
     {
         // Phase 1: Compute all chunk hashes and merkle root
         ReportProgress(onProgress, UploadPhase.Hashing, 0, 0, 0, totalSize, 0);
+        // Chunk offsets count from where the stream stands now, which need not be its start.
+        var streamStart = stream.CanSeek ? stream.Position : 0;
         // The stream is read once from end to end here. For a non-seekable stream tempChunkData
         // then holds every chunk's bytes; for a seekable stream it is null and chunks are read
         // again later.
@@ -116,7 +118,8 @@ public class ChunkedUploadClient
 
             var chunkInfo = chunkInfos[i];
 
-            if (missingSet.Contains(chunkInfo.Hash))
+            // Removing the hash sends a chunk that the file holds more than once only the first time.
+            if (missingSet.Remove(chunkInfo.Hash))
             {
                 // Get chunk data: either from replayable stream or temp buffer
                 byte[] chunkData;
@@ -133,7 +136,7 @@ public class ChunkedUploadClient
                         throw new InvalidOperationException("Stream is not seekable and chunk data was not buffered");
 
                     // Seekable stream: read directly from source
-                    stream.Seek(chunkInfo.Start, SeekOrigin.Begin);
+                    stream.Seek(streamStart + chunkInfo.Start, SeekOrigin.Begin);
                     // The length comes from the recorded offsets, so the final short chunk gets a
                     // buffer of its own size.
                     chunkData = new byte[chunkInfo.End - chunkInfo.Start];

@@ -98,14 +98,19 @@ internal static class QueryStringSerializer
             var utc = dt.Kind == DateTimeKind.Utc ? dt : dt.ToUniversalTime();
             Append(sb, key, utc.ToString("o", CultureInfo.InvariantCulture));
         }
+        else if (type == typeof(DateTimeOffset))
+        {
+            // The same ISO 8601 round-trip format, with the offset kept.
+            Append(sb, key, ((DateTimeOffset)value).ToString("o", CultureInfo.InvariantCulture));
+        }
         else if (type == typeof(DateOnly))
         {
             Append(sb, key, ((DateOnly)value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
         else if (type.IsEnum)
         {
-            // Enums are sent by numeric value, not by name.
-            Append(sb, key, ((int)value).ToString(CultureInfo.InvariantCulture));
+            // Enums are sent by numeric value, not by name, whatever their underlying type.
+            Append(sb, key, ((IFormattable)value).ToString("D", CultureInfo.InvariantCulture));
         }
         else if (value is IEnumerable enumerable)
         {
@@ -116,7 +121,8 @@ internal static class QueryStringSerializer
                     AppendValue(sb, key, item, item.GetType());
             }
         }
-        else if (type.IsClass || (type.IsValueType && !type.IsPrimitive))
+        // A formattable struct such as Guid or TimeSpan is one value, written by the branch below.
+        else if (type.IsClass || (type.IsValueType && !type.IsPrimitive && value is not IFormattable))
         {
             AppendProperties(sb, value, key);
         }

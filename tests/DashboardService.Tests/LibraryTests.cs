@@ -127,7 +127,10 @@ public class LibraryTests
         Assert.Equal(5, (await client.FindAsync(new Query(null, null)))!.Count);
         Assert.Null(await client.FindAsync(new Query("missing", null)));
         await Assert.ThrowsAsync<HttpRequestException>(() => client.FindAsync(new Query("broken", null)));
-        Assert.Equal(["/items?Name=a%20b&Page=2", "/items", "/items?Name=missing", "/items?Name=broken"], handler.Urls);
+        await client.FindAsync(new Stamp(Guid.Parse("0f8fad5b-d9cb-469f-a165-70867728950e"), TimeSpan.FromMinutes(90),
+            new DateTimeOffset(2026, 12, 18, 9, 30, 0, TimeSpan.FromHours(1))));
+        Assert.Equal(["/items?Name=a%20b&Page=2", "/items", "/items?Name=missing", "/items?Name=broken",
+            "/items?Id=0f8fad5b-d9cb-469f-a165-70867728950e&Span=01%3A30%3A00&At=2026-12-18T09%3A30%3A00.0000000%2B01%3A00"], handler.Urls);
     }
 
     [Fact]
@@ -155,6 +158,10 @@ public class LibraryTests
         Assert.Equal(1, second.Puts);
         Assert.Equal((first.FileId, 0), again);
         Assert.NotEqual(first.FileId, second.FileId);
+
+        // A stream that stands after a header: the chunks are read again from there.
+        var afterHeader = new MemoryStream([.. Encoding.UTF8.GetBytes("header"), .. File("three")]) { Position = 6 };
+        Assert.Equal(File("three").Length, (await uploader.UploadStreamAsync(afterHeader, File("three").Length)).Size);
     }
 
     private static (RegisterModuleHandler, ICrossModulePublicKeyDirectory, JsonObject) RegisterModuleRequest()
@@ -177,11 +184,13 @@ public class LibraryTests
 
     private sealed record Query(string? Name, int? Page);
 
+    private sealed record Stamp(Guid Id, TimeSpan Span, DateTimeOffset At);
+
     private sealed record Found(int Count);
 
     private sealed class ItemsClient(HttpClient http) : CatalogApiClient(http)
     {
-        public Task<Found?> FindAsync(Query query) => GetOrDefaultAsync<Query, Found>("items", query);
+        public Task<Found?> FindAsync<TQuery>(TQuery query) => GetOrDefaultAsync<TQuery, Found>("items", query);
     }
 
     /// <summary>Records every URL; answers itself (404 for "missing", 500 for "broken") unless it wraps a real handler.</summary>

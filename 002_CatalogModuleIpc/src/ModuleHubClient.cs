@@ -355,9 +355,12 @@ public sealed class ModuleHubClient : IAsyncDisposable
             ? v.GetString()
             : null;
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
+        // Closing the hub fails a handshake that is waiting on its answer; the gate goes once
+        // that handshake, and any caller queued behind it, has let go of it.
+        await _hub.DisposeAsync();
+        await _moduleRegisterGate.WaitAsync();
         _moduleRegisterGate.Dispose();
-        return _hub.DisposeAsync();
     }
 }

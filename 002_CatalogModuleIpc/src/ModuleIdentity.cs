@@ -108,14 +108,22 @@ public sealed class ModuleIdentity
 
         string tempPath = path + ".tmp";
 
-        using (var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
+        // 0600 on POSIX from the moment the temp file is created, so the seed is never
+        // readable by others, whatever the process umask.
+        using (var fs = new FileStream(tempPath, new FileStreamOptions
+        {
+            Mode = FileMode.Create,
+            Access = FileAccess.Write,
+            Share = FileShare.None,
+            UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite
+        }))
         {
             fs.Write(bytes, 0, bytes.Length);
             fs.Flush(flushToDisk: true);
         }
 
-        // 0600 on POSIX. The temp file is created with the process umask, so we have to
-        // upgrade it before the rename.
+        // A temp file left over from an earlier run keeps its own mode: narrow it to 0600
+        // before the rename.
         if (!OperatingSystem.IsWindows())
         {
             try
@@ -124,8 +132,8 @@ public sealed class ModuleIdentity
             }
             catch
             {
-                // Best-effort; if it fails the rename still proceeds with whatever perms
-                // the process umask gave us.
+                // Best-effort; if it fails the rename still proceeds with the mode the file
+                // was created with.
             }
         }
         // On Windows the file inherits the parent directory's ACL.

@@ -55,7 +55,11 @@ public class DatabaseInitializer
 
             var result = await TryAutoSetupAsync(databaseName, port);
             if (result.Success)
-                return Ready(databaseName);
+            {
+                if (await TryConnectAsync(connectionString))
+                    return Ready(databaseName);
+                result = SetupResult.Fail($"{result.Message}, but the {CatalogUser} connection still fails");
+            }
 
             // A non-transient failure (bad password, PostgreSQL service absent, pg_hba refusing
             // loopback) doesn't get better with time — go straight to the setup UI.
@@ -282,7 +286,7 @@ WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = {QuoteLiteral(database
             var sudoPsi = new ProcessStartInfo
             {
                 FileName = "sudo",
-                Arguments = $"-u postgres psql {portArg}--no-psqlrc",
+                Arguments = $"-u postgres psql {portArg}--no-psqlrc -v ON_ERROR_STOP=1",
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

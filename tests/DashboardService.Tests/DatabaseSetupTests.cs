@@ -88,9 +88,9 @@ public class DatabaseSetupTests
     private static async Task<ThrowAwayDatabase> ThrowAwayDatabaseAsync()
     {
         var name = "dashboard_test_" + Guid.NewGuid().ToString("N")[..8];
-        await using (var admin = new NpgsqlConnection(DatabaseInitializer.BuildConnectionString("postgres")))
-            await admin.ExecuteAsync($"CREATE DATABASE {name}");
         var connectionString = DatabaseInitializer.BuildConnectionString(name);
+        // The library creates the catalog role too, which a new machine does not have yet.
+        await new DatabaseInitializer().EnsureDatabaseReadyAsync(name, connectionString, null, TimeSpan.FromSeconds(10));
         var connection = new NpgsqlConnection(connectionString);
         await connection.OpenAsync();
         return new ThrowAwayDatabase(name, connectionString, connection);

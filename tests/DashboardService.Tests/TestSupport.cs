@@ -18,7 +18,7 @@ internal static class Repo
     public static string Bin(string project, string exe) =>
         Path.Combine(Root, project, "bin", Configuration, "net10.0", exe);
 
-    public static string DashboardExe => Bin("005_DashboardService", "DashboardService");
+    public static string DashboardExe => Bin("DashboardService", "DashboardService");
     public static string CidModuleExe => Bin("stubs/CidModule", "CidModule");
     public static string CentralApiExe => Bin("stubs/CentralApi", "CentralApi");
 
@@ -53,7 +53,7 @@ internal static class Repo
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "005_DashboardService")))
+        while (!Directory.Exists(Path.Combine(dir.FullName, "DashboardService")))
             dir = dir.Parent!;
         return dir.FullName;
     }

@@ -27,7 +27,7 @@ public class ChunkedUploadClient
     /// 10 MiB, or 10,485,760 bytes. A 25 MiB input gives chunks of 10, 10 and 5 MiB; only the last
     /// chunk can be shorter.
     /// </summary>
-    private const int ChunkSize = 10 * 1024 * 1024;
+    private const int ChunkSize = ChunkedUploadConstants.ChunkSize;
     private const string UploadsPath = "uploads/blobs";
     private const string ChunksPath = "uploads/chunks";
 

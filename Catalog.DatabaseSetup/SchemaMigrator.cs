@@ -49,9 +49,8 @@ public class SchemaMigrator
 
         if (hasVersionTable)
         {
-            var maxVersion = await conn.ExecuteScalarAsync<int>(
+            currentVersion = await conn.ExecuteScalarAsync<int>(
                 "SELECT COALESCE(MAX(version), 0) FROM _schema_version");
-            currentVersion = maxVersion;
         }
         else
         {

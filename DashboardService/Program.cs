@@ -217,8 +217,7 @@ app.Use(async (ctx, next) =>
     try { await next(ctx); }
     catch (Exception ex)
     {
-        var _ep = $"{ctx.Request.Method} {ctx.Request.Path}";
-        Console.Error.WriteLine($"[ERROR] Unhandled exception in {_ep}");
+        Console.Error.WriteLine($"[ERROR] Unhandled exception in {ctx.Request.Method} {ctx.Request.Path}");
         Console.Error.WriteLine($"[ERROR] {ex.GetType().Name}: {ex.Message}");
         ctx.Response.StatusCode = 500;
         ctx.Response.ContentType = "application/json";

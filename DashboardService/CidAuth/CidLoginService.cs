@@ -140,14 +140,13 @@ public class CidLoginService
 
         // Only this initial login passes stashOnNotLinked true, so a not-linked answer keeps these
         // tokens for a following LinkAsync.
-        var result = await ExchangeAtLegacyAsync(
+        return await ExchangeAtLegacyAsync(
             _apiSettings.GetCidLoginUrl(),
             body: new { cidToken = tokens.IdToken },
             idToken: tokens.IdToken,
             oidcRefreshToken: tokens.RefreshToken,
             stashOnNotLinked: true,
             ct);
-        return result;
     }
 
     /// <summary>Submit the user's email/username + password to link the pending Catalog ID.</summary>
@@ -160,14 +159,13 @@ public class CidLoginService
 
         // Sends the stashed id_token together with the user's account credentials;
         // stashOnNotLinked is false, so a repeated not-linked answer leaves the cache as it is.
-        var result = await ExchangeAtLegacyAsync(
+        return await ExchangeAtLegacyAsync(
             _apiSettings.GetCidLinkUrl(),
             body: new { cidToken = pending.Value.IdToken, emailOrUsername, password },
             idToken: pending.Value.IdToken,
             oidcRefreshToken: pending.Value.RefreshToken,
             stashOnNotLinked: false,
             ct);
-        return result;
     }
 
     /// <summary>
@@ -270,7 +268,7 @@ public class CidLoginService
         if (statusCode < 300 || statusCode >= 400)
         {
             throw new CidFlowException("authorize-failed",
-                $"Authorization request failed ({(int)response.StatusCode})");
+                $"Authorization request failed ({statusCode})");
         }
 
         var location = response.Headers.Location ??

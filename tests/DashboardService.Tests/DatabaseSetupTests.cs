@@ -4,7 +4,7 @@ using Npgsql;
 
 namespace DashboardService.Tests;
 
-/// <summary>Jobs 1 and 14: the start-up database and the database library against the real server.</summary>
+/// <summary>The start-up database and the database library against the real server.</summary>
 public class DatabaseSetupTests
 {
     [Fact]

@@ -24,7 +24,7 @@ public sealed class HubFixture : IAsyncLifetime
     public async Task DisposeAsync() => await Dashboard.DisposeAsync();
 }
 
-/// <summary>Jobs 2–6, 9 and 12 through the running program and its /ws hub.</summary>
+/// <summary>The GUI, services, deep link, version, status, log and module messaging routes through the running program and its /ws hub.</summary>
 public class HubTests(HubFixture fixture) : IClassFixture<HubFixture>
 {
     private RunningProcess Dashboard => fixture.Dashboard;

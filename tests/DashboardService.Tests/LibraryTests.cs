@@ -9,7 +9,7 @@ using Catalog.ModuleIpc;
 
 namespace DashboardService.Tests;
 
-/// <summary>Jobs 15–17: the parts of the libraries that need no hub or program.</summary>
+/// <summary>The parts of the libraries that need no hub or program.</summary>
 public class LibraryTests
 {
     private static readonly CatalogLogger Log = new("test");

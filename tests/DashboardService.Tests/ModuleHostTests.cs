@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace DashboardService.Tests;
 
-/// <summary>Jobs 7 and 8: the module host inside the running program, and its shutdown.</summary>
+/// <summary>The module host inside the running program, and its shutdown.</summary>
 public class ModuleHostTests
 {
     [Fact]

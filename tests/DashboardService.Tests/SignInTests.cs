@@ -41,7 +41,7 @@ public sealed class SignInFixture : IAsyncLifetime
     }
 }
 
-/// <summary>Jobs 10 and 11 through the running program and the stand-ins.</summary>
+/// <summary>Password and Catalog ID sign-in through the running program and the stand-ins.</summary>
 public class SignInTests(SignInFixture fixture) : IClassFixture<SignInFixture>
 {
     [Fact]
@@ -80,7 +80,7 @@ public class SignInTests(SignInFixture fixture) : IClassFixture<SignInFixture>
     }
 }
 
-/// <summary>Job 13 and job 17's credential reader: the stored Catalog ID credential is refreshed.</summary>
+/// <summary>Token refresh and the library's credential reader: the stored Catalog ID credential is refreshed.</summary>
 public class TokenRefreshTests(SignInFixture fixture) : IClassFixture<SignInFixture>
 {
     [Fact]
